@@ -32,6 +32,7 @@ namespace EzParts5Updater
 		private bool updateCanceled = false;
 		private bool needUpdateDb = true;
 		private bool updateResult = false;
+		private bool loaded = false;
 
 		public Main()
 		{
@@ -59,11 +60,12 @@ namespace EzParts5Updater
 
 		private void ShowMainWindow()
 		{
+			// Restored first: Mono waits forever to map a window recreated while minimized.
+			this.WindowState = FormWindowState.Normal;
 			int attributes = GetWindowLong(this.Handle, GWL_EXSTYLE);
 			SetWindowLong(this.Handle, GWL_EXSTYLE, (attributes & (~WS_EX_TOOLWINDOW) | WS_EX_APPWINDOW));
 			ShowInTaskbar = true;
 			this.Visible = true;
-			this.WindowState = FormWindowState.Normal;
 
 		}
 		#endregion
@@ -71,6 +73,12 @@ namespace EzParts5Updater
 		#region Main Form Safe-check
 		private void Main_Load(object sender, EventArgs e)
 		{
+			// Mono raises Load again when ShowInTaskbar recreates the window; the checks run once.
+			if (loaded)
+			{
+				return;
+			}
+			loaded = true;
 			this.Text = "EzParts5 Updater Utility";
 			HideMainWindow();
 			if (!CheckPermissions())
@@ -1339,7 +1347,6 @@ namespace EzParts5Updater
 					return;
 				}
 			}
-			else
 			{
 				lvMFG.ItemCheck -= lvMFG_ItemCheck;
 				foreach (ListViewItem li in lvMFG.Items)
@@ -1355,6 +1362,11 @@ namespace EzParts5Updater
 
 		private void lvMFG_ItemChecked(object sender, ItemCheckedEventArgs e)
 		{
+			// Mono's ListView ignores ItemCheck's NewValue, so a disabled item is unchecked here.
+			if (e.Item.Checked && e.Item.Tag != null && !((ManufacturerTag)e.Item.Tag).enabled)
+			{
+				e.Item.Checked = false;
+			}
 			UpdateTabs();
 		}
 
