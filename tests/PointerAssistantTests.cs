@@ -1,13 +1,39 @@
+using System.Data.SqlTypes;
 using Xunit;
 
+/// <summary>Jobs 8 and 9: the two SQL Server CLR assemblies called as their host would.</summary>
 public class PointerAssistantTests
 {
     [Fact]
-    public void PacksAndSplitsAHandle()
+    public void PacksAndSplitsAHandleLikeHandleInfo()
     {
         long handle = PointerAssistant.GetPointer(1, 2);
         Assert.Equal(4294967298L, handle);
         Assert.Equal(1, PointerAssistant.GetTypeID(handle));
         Assert.Equal(2, PointerAssistant.GetInstanceID(handle));
+        HandleInfo info = new HandleInfo(handle);
+        Assert.Equal(1, info.TypeId);
+        Assert.Equal(2, info.InstanceId);
+        Assert.Equal(handle, new HandleInfo(1, 2).ObjectHandle);
+    }
+
+    [Fact]
+    public void ANegativeInstanceStaysInItsHalfAndUnsignedHalvesMatch()
+    {
+        long handle = PointerAssistant.GetPointer(1, -1);
+        Assert.Equal(1, PointerAssistant.GetTypeID(handle));
+        Assert.Equal(-1, PointerAssistant.GetInstanceID(handle));
+        HandleInfo unsigned = new HandleInfo(1u, 4294967295u);
+        Assert.Equal(handle, unsigned.ObjectHandle);
+        Assert.Equal(-1, unsigned.InstanceId);
+    }
+
+    [Fact]
+    public void SendMailReturnsItsFailureAsTextWithoutAContextConnection()
+    {
+        SqlString error;
+        SMTPSender.SendMail(1, SqlString.Null, SqlString.Null, out error);
+        Assert.False(error.IsNull);
+        Assert.NotEqual("", error.Value);
     }
 }
