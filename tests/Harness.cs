@@ -225,6 +225,8 @@ static class Ui
     public static bool Click(string button)
     {
         string w = Exec("xdotool", "search --onlyvisible --name \"^" + button + "$\"").Trim().Split('\n').Last();
-        return w != "" && Exec("xdotool", "mousemove --window " + w + " 5 5 click 1") != null;
+        if (w == "") return false;
+        Exec("xdotool", "mousemove --window " + w + " 5 5 click 1");
+        return true;
     }
 }
