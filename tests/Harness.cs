@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -165,15 +166,29 @@ static class Ui
         }
     }
 
-    /// <summary>Starts a .NET program under Mono; registry is its own HKLM folder (MONO_REGISTRY_PATH).</summary>
-    public static Process Mono(string exe, string args, string registry)
+    /// <summary>Starts a .NET program under Mono; registry is its own HKLM folder (MONO_REGISTRY_PATH); what it prints goes to output.</summary>
+    public static Process Mono(string exe, string args, string registry, StringBuilder output = null)
     {
         ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         if (registry != null) psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
         Process p = Process.Start(psi);
+        DataReceivedEventHandler record = (s, e) => { if (output != null) lock (output) output.AppendLine(e.Data); };
+        p.OutputDataReceived += record;
+        p.ErrorDataReceived += record;
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         return p;
+    }
+
+    /// <summary>The program, having started the copy and stopped in Main_Load, ends quietly: exit code 0 and
+    /// no exception printed (read to its end once the copy, which shares its output, is gone).</summary>
+    public static void Stopped(Process p, StringBuilder output, string copy)
+    {
+        Assert.True(p.WaitForExit(60000), "still running");
+        Kill(copy);
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+        lock (output) Assert.DoesNotContain("Exception", output.ToString());
     }
 
     /// <summary>An EzParts5 installation as stubs/setup makes one: the stand-in (current) and the product libraries.</summary>

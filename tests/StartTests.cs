@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Windows.Forms;
 using EzParts5Updater;
 using Microsoft.Win32;
@@ -102,10 +103,12 @@ public class StartTests
         string copy = Path.Combine(installDir, "EzParts5Updater.exe");
         try
         {
-            using (Ui.Mono(Ui.Updater, "", registry))
+            StringBuilder output = new StringBuilder();
+            using (Process p = Ui.Mono(Ui.Updater, "", registry, output))
             {
                 Assert.True(Ui.WaitFor(() => Ui.Running(copy).Count > 0, 60));
                 Assert.Equal(Ui.Md5(Ui.Updater), Ui.Md5(copy));
+                Ui.Stopped(p, output, copy);
             }
         }
         finally
@@ -124,13 +127,15 @@ public class StartTests
         int files = Directory.GetFiles(dir).Length;
         try
         {
-            using (Ui.Mono(exe, "", registry))
+            StringBuilder output = new StringBuilder();
+            using (Process p = Ui.Mono(exe, "", registry, output))
             {
                 // "A new version of the updater is available..."
                 Assert.True(Ui.WaitFor(() => Ui.Click("OK"), 60));
                 Assert.True(Ui.WaitFor(() => Ui.Md5(exe) == Ui.Md5(Served), 60));
                 // The restarted copy is handed the old one and removes it (job 1).
                 Assert.True(Ui.WaitFor(() => Ui.Running(exe).Count > 0 && Directory.GetFiles(dir).Length == files, 60));
+                Ui.Stopped(p, output, exe);
             }
         }
         finally

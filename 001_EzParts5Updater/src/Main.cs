@@ -68,6 +68,18 @@ namespace EzParts5Updater
 			this.Visible = true;
 
 		}
+
+		// Mono goes on showing the form that Main_Load has closed and disposed; it stays closed.
+		protected override void SetVisibleCore(bool value)
+		{
+			try
+			{
+				base.SetVisibleCore(value);
+			}
+			catch (ObjectDisposedException) when (IsDisposed)
+			{
+			}
+		}
 		#endregion
 
 		#region Main Form Safe-check
