@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
 using EzParts5Updater;
+using Norririx.EzParts.Security;
 using Xunit;
 
 /// <summary>Jobs 5 and 6: the resources and database updates, and the resources they install.</summary>
@@ -11,11 +12,12 @@ public class UpdateTests
 {
     const string Res = Ui.Www + "res/1/";
 
-    static Main Checked(string name, string database, string resources)
+    /// <summary>Lists these manufacturers (name, database, resources path) and checks the last one.</summary>
+    static Main Checked(params string[] rows)
     {
-        Ui.Manufacturers(name, database, resources);
+        Ui.Manufacturers(rows);
         Main main = Ui.Listed();
-        Ui.List(main).Items[0].Checked = true;
+        Ui.List(main).Items[rows.Length / 3 - 1].Checked = true;
         return main;
     }
 
@@ -69,17 +71,22 @@ public class UpdateTests
     }
 
     [Fact]
-    public void TheArchiveIsDownloadedCheckedAndUnpackedThenTheRestoreStopsWithoutSqlServer()
+    public void ANewDatabaseIsDownloadedUnpackedRestoredWithBothAssembliesMigratedSavedAndTheOldOneDropped()
     {
-        string progress = null, backup = Path.Combine(Path.GetTempPath(), "EzParts5_Beta_2");
-        Assert.Equal(new[] { "Error restoring database. Please try again." }, Ui.Run(() =>
-        {
-            Main main = Checked("Beta", "EzParts5_Beta_1", Ui.TempDir());
-            Assert.False((bool)Ui.Call(main, "UpdateDatabase", "2"));
-            progress = Ui.Get<Label>(main, "lbDatabaseDownloadProgress").Text;
-        }));
-        Assert.Equal("Restoring database as \"EzParts5_Beta_2\"", progress);
+        string bin = AppDomain.CurrentDomain.BaseDirectory, log = Path.Combine(bin, "SqlServerStandIn.log"), backup = Path.Combine(Path.GetTempPath(), "EzParts5_Beta_2");
+        File.Delete(log);
+        Assert.Empty(Ui.Run(() => Assert.True((bool)Ui.Call(Checked("Acme", "EzParts5_Acme_2", Ui.TempDir(), "Beta", "EzParts5_Beta_1", Ui.TempDir()), "UpdateDatabase", "2"))));
+        Func<string, string> hex = name => "0x" + BitConverter.ToString(File.ReadAllBytes(Path.Combine(bin, name))).Replace("-", "");
+        Func<string, object[], string> batches = (script, args) => string.Concat(string.Format(File.ReadAllText(Path.Combine(bin, "../../../../001_EzParts5Updater/src/Resources", script + ".sql")), args)
+            .Split(new[] { "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries).Select(b => b + "\r\nGO\r\n"));
+        Assert.Equal(batches("RestoreDatabase", new object[] { hex("PointerAssistant.dll"), hex("SMTPSender.dll"), "EzParts5_Beta_2", backup, "EzParts5_Beta_1", "ezparts", "ezparts-sample" })
+            + batches("CopySettings", new object[] { "EzParts5_Beta_1", "EzParts5_Beta_2" }) + batches("DropDatabase", new object[] { "EzParts5_Beta_1" }), File.ReadAllText(log));
         Assert.False(File.Exists(backup));
+        ManufacturerHelper saved = new ManufacturerHelper();
+        saved.LoadManufacturers();
+        Assert.Contains("Initial Catalog=EzParts5_Acme_2;", saved.Manufacturers.Items[0].FullConnectionString);
+        Assert.Contains("Initial Catalog=EzParts5_Beta_2;", saved.Manufacturers.Items[1].FullConnectionString);
+
         string xml = File.ReadAllText(Ui.Www + "database_2.xml");
         using (Ui.Serve("database_2.xml", xml.Replace(Ui.Md5(Ui.Www + "db/EzParts5_Beta_2.bak.gz"), new string('0', 32))))
         {

@@ -2,7 +2,8 @@
  * Stand-in for the installed product's Norririx.Framework.Data.DatabaseProvider, which can't be had
  * here: only the members the updater calls. A connection string may name its client in a Provider
  * part ("Provider=MySqlConnector;Data Source=..."); without one it is SQL Server. Connections are
- * real ones, handed on to System.Data.SqlClient or to MySqlConnector (MariaDB).
+ * real ones, handed on to System.Data.SqlClient or to MySqlConnector (MariaDB), but for those that ask
+ * for Integrated Security, which go to the SQL Server stand-in (SqlServerStandIn.cs).
  */
 using System;
 using System.Data;
@@ -17,6 +18,7 @@ namespace Norririx.Framework.Data
         public const string SqlClient = "SqlClient";
         public const string MySqlClient = "MySqlConnector";
         private const string ProviderKey = "Provider";
+        private const string IntegratedSecurityKey = "Integrated Security";
 
         private string clientType;
         private string connectionString;
@@ -46,7 +48,13 @@ namespace Norririx.Framework.Data
         public IDbConnection GetNewConnection()
         {
             IDbConnection cn;
-            if (string.Equals(clientType, MySqlClient, StringComparison.OrdinalIgnoreCase))
+            DbConnectionStringBuilder sb = new DbConnectionStringBuilder();
+            sb.ConnectionString = connectionString;
+            if (sb.ContainsKey(IntegratedSecurityKey))
+            {
+                cn = new SqlServerStandInConnection(connectionString);
+            }
+            else if (string.Equals(clientType, MySqlClient, StringComparison.OrdinalIgnoreCase))
             {
                 cn = new MySqlConnection(connectionString);
             }
