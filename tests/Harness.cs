@@ -137,7 +137,7 @@ static class Ui
             xml += "<Manufacturer><Name>" + rows[i] + "</Name><FullConnectionString>Provider=MySqlConnector;Data Source=127.0.0.1;Initial Catalog="
                 + rows[i + 1] + ";User ID=ezparts;Password=ezparts-sample</FullConnectionString><ResourcesPath>" + rows[i + 2] + "</ResourcesPath></Manufacturer>";
         }
-        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Manufacturers.xml"), xml + "</Manufacturers>");
+        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Norririx.EzParts.Security.ManufacturerHelper.FileName), xml + "</Manufacturers>");
     }
 
     /// <summary>Serves other content under a served name until disposed (null: not served).</summary>

@@ -73,7 +73,7 @@ public class UpdateTests
     [Fact]
     public void ANewDatabaseIsDownloadedUnpackedRestoredWithBothAssembliesMigratedSavedAndTheOldOneDropped()
     {
-        string bin = AppDomain.CurrentDomain.BaseDirectory, log = Path.Combine(bin, "SqlServerStandIn.log"), backup = Path.Combine(Path.GetTempPath(), "EzParts5_Beta_2");
+        string bin = AppDomain.CurrentDomain.BaseDirectory, log = Path.Combine(bin, Norririx.Framework.Data.SqlServerStandInConnection.LogFileName), backup = Path.Combine(Path.GetTempPath(), "EzParts5_Beta_2");
         File.Delete(log);
         Assert.Empty(Ui.Run(() => Assert.True((bool)Ui.Call(Checked("Acme", "EzParts5_Acme_2", Ui.TempDir(), "Beta", "EzParts5_Beta_1", Ui.TempDir()), "UpdateDatabase", "2"))));
         Func<string, string> hex = name => "0x" + BitConverter.ToString(File.ReadAllBytes(Path.Combine(bin, name))).Replace("-", "");
