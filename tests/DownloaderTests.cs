@@ -6,14 +6,15 @@ using Xunit;
 public class DownloaderTests
 {
     [Fact]
-    public void UpdaterDownloaderSavesAFileOrReportsAFailure()
+    public void UpdaterDownloaderSavesAFileThenReportsAFailureWithTheSameWindow()
     {
         string dir = Ui.TempDir();
         int saved = -1, failed = -1;
         Assert.Empty(Ui.Run(() =>
         {
-            saved = new UpdaterDownloader().Download("Downloading", "https://updates.example/updater/init.xml", dir + "/init.xml");
-            failed = new UpdaterDownloader().Download("Downloading", "https://updates.example/updater/missing.xml", dir + "/missing.xml");
+            UpdaterDownloader downloader = new UpdaterDownloader();
+            saved = downloader.Download("Downloading", "https://updates.example/updater/init.xml", dir + "/init.xml");
+            failed = downloader.Download("Downloading", "https://updates.example/updater/missing.xml", dir + "/missing.xml");
         }));
         Assert.Equal(0, saved);
         Assert.Equal(File.ReadAllText(Ui.Www + "init.xml"), File.ReadAllText(dir + "/init.xml"));

@@ -161,5 +161,11 @@ public class StartTests
         Assert.Equal(new[] { isOld }, Ui.Run(() => { Main main = new Main(); Ui.Call(main, "ReadSettings"); current = (bool)Ui.Call(main, "CheckEzPartsVersion"); }));
         Assert.True(current);
         Assert.Equal("5.1.0.0", FileVersionInfo.GetVersionInfo(exe).FileVersion);
+        // 5.1.0.0 is newer than 5.0.11.0: no update, even one that would fail.
+        using (Ui.Serve("init.xml", init.Replace("5.1.0.0", "5.0.11.0").Replace(Ui.Md5(Ui.Www + "EzParts5Setup.exe"), new string('0', 32))))
+        {
+            Assert.Empty(Ui.Run(() => { Main main = new Main(); Ui.Call(main, "ReadSettings"); current = (bool)Ui.Call(main, "CheckEzPartsVersion"); }));
+        }
+        Assert.True(current);
     }
 }

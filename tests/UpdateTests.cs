@@ -93,6 +93,24 @@ public class UpdateTests
             Assert.Equal(new[] { "Error downloading database backup archive. Verification code is invalid. Please check your Internet connection settings and try again." },
                 Ui.Run(() => Assert.False((bool)Ui.Call(Checked("Beta", "EzParts5_Beta_1", Ui.TempDir()), "UpdateDatabase", "2"))));
         }
+
+        // When the settings can't be migrated (the server refuses the batch), the old database stays named and kept.
+        try
+        {
+            Assert.Equal(new[] { "Error migrating user settings. Please try again." }, Ui.Run(() =>
+            {
+                Main main = Checked("Beta", "EzParts5_Beta_1", Ui.TempDir());
+                Label progress = Ui.Get<Label>(main, "lbDatabaseDownloadProgress");
+                progress.TextChanged += (s, e) => { if (progress.Text == "Migrating user settings...") { File.Delete(log); Directory.CreateDirectory(log); } };
+                Assert.False((bool)Ui.Call(main, "UpdateDatabase", "2"));
+            }));
+        }
+        finally
+        {
+            Directory.Delete(log);
+        }
+        saved.LoadManufacturers();
+        Assert.Contains("Initial Catalog=EzParts5_Beta_1;", saved.Manufacturers.Items[0].FullConnectionString);
     }
 
     [Fact]

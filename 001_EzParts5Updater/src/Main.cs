@@ -9,6 +9,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
@@ -186,6 +187,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
+				pStream.Close();
 				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
@@ -269,7 +271,11 @@ namespace EzParts5Updater
 			int len = BitConverter.ToInt32(lenb, 0);
 			byte[] b = new byte[len];
 			GZipStream gs = new GZipStream(ms, CompressionMode.Decompress, false);
-			gs.Read(b, 0, b.Length);
+			int n = 0, read;
+			while (n < b.Length && (read = gs.Read(b, n, b.Length - n)) > 0)
+			{
+				n += read;
+			}
 			gs.Close();
 			ms.Close();
 			return b;
@@ -351,6 +357,7 @@ namespace EzParts5Updater
 				string tmpFileNameBackup = Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + Path.GetRandomFileName();
 				UpdaterDownloader ud = new UpdaterDownloader();
 				int dr = ud.Download("Downloading Updater", Settings["ezParts5UpdaterUpdaterURI"].ToString(), tmpFileNameDownloaded);
+				ud.Dispose();
 				if (dr == 1 || dr == 2)
 				{
 					try
@@ -485,8 +492,8 @@ namespace EzParts5Updater
 			int.TryParse(v[1], out minor);
 			int.TryParse(v[2], out build);
 			int.TryParse(v[3], out revision);
-			int requiredSum = major * 100000 + minor * 10000 + build * 1000 + revision;
-			int fileSum = fVersion.FileMajorPart * 100000 + fVersion.FileMinorPart * 10000 + fVersion.FileBuildPart * 1000 + fVersion.FilePrivatePart;
+			long requiredSum = ((long)major << 48) + ((long)minor << 32) + ((long)build << 16) + revision;
+			long fileSum = ((long)fVersion.FileMajorPart << 48) + ((long)fVersion.FileMinorPart << 32) + ((long)fVersion.FileBuildPart << 16) + fVersion.FilePrivatePart;
 			while (requiredSum > fileSum)
 			{
 				MessageBox.Show(Settings["ezParts5LoaderErrorEzParts5exeIsOld"].ToString(), "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -497,6 +504,7 @@ namespace EzParts5Updater
 				{
 					UpdaterDownloader d = new UpdaterDownloader();
 					int dr = d.Download("Downloading EzParts5 Update", Settings["ezParts5LoaderURI"].ToString(), tmpFileNameDownloaded);
+					d.Dispose();
 					if (dr == 1 || dr == 2)
 					{
 						try
@@ -604,7 +612,7 @@ namespace EzParts5Updater
 					MessageBox.Show("Error accessing EzParts5 executable file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
-				fileSum = fVersion.FileMajorPart * 100000 + fVersion.FileMinorPart * 10000 + fVersion.FileBuildPart * 1000 + fVersion.FilePrivatePart;
+				fileSum = ((long)fVersion.FileMajorPart << 48) + ((long)fVersion.FileMinorPart << 32) + ((long)fVersion.FileBuildPart << 16) + fVersion.FilePrivatePart;
 			}
 			return true;
 		}
@@ -759,6 +767,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
+				pStream.Close();
 				MessageBox.Show("Error loading configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
@@ -826,6 +835,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
+				pStream.Close();
 				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
@@ -1013,6 +1023,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
+				pStream.Close();
 				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
@@ -1262,11 +1273,13 @@ namespace EzParts5Updater
 			}
 			catch
 			{
+				MessageBox.Show("Error migrating user settings. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return false;
 			}
 			pbDatabaseUpdate.Value = pbDatabaseUpdate.Maximum;
 			lbDatabaseDownloadProgress.Text = "Saving settings...";
 			this.Update();
-			mitem.FullConnectionString = mitem.FullConnectionString.Replace(DatabaseName, DatabaseTargetName);
+			mitem.FullConnectionString = Regex.Replace(mitem.FullConnectionString, @"(?<=(^|;)\s*(Initial Catalog|Database)\s*=\s*['""]?)" + Regex.Escape(DatabaseName) + @"(?=['""]?\s*(;|$))", m => DatabaseTargetName, RegexOptions.IgnoreCase);
 			try
 			{
 				mh.SaveManufacturers();
@@ -1505,7 +1518,7 @@ namespace EzParts5Updater
 		#region Download Database File
 		private void DownloadDatabaseFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
-			if (e.Error != null && !e.Cancelled)
+			if (e.Error != null || e.Cancelled)
 			{
 				downloadResult = false;
 			}

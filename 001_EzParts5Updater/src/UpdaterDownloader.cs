@@ -45,9 +45,11 @@ namespace EzParts5Updater
                 downloadResult = 1;
             }
 
-            Close();
+            // Hidden, not closed: closing would dispose the form, and the next Download could not
+            // show it again.
+            Hide();
 
-            // This is set after Close so the wait loop in Download keeps pumping messages until
+            // This is set after Hide so the wait loop in Download keeps pumping messages until
             // the handler has finished.
             downloadCompleted = true;
         }
@@ -93,8 +95,8 @@ namespace EzParts5Updater
                 downloadResult = 2;
             }
 
-            // If the window has already closed, this second Close does nothing.
-            Close();
+            // If the window is already hidden, this second Hide does nothing.
+            Hide();
 
             return downloadResult;
         }
