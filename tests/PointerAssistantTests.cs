@@ -1,4 +1,6 @@
+using System;
 using System.Data.SqlTypes;
+using System.Reflection;
 using Xunit;
 
 /// <summary>Jobs 8 and 9: the two SQL Server CLR assemblies called as their host would.</summary>
@@ -35,5 +37,18 @@ public class PointerAssistantTests
         SMTPSender.SendMail(1, SqlString.Null, SqlString.Null, out error);
         Assert.False(error.IsNull);
         Assert.NotEqual("", error.Value);
+    }
+
+    [Fact]
+    public void AMailWithoutABodyGoesToTheServer()
+    {
+        object sender = Activator.CreateInstance(typeof(SMTPSender).GetNestedType("Sender", BindingFlags.NonPublic), 1L);
+        Ui.Set(sender, "Host", "localhost");
+        Ui.Set(sender, "Port", 1);
+        Ui.Set(sender, "User", "user");
+        Ui.Set(sender, "Pwd", "password");
+        Ui.Call(sender, "SendProc", null, "Subject", null, "to@example.com", null);
+        // No SMTP server listens on port 1, so the send itself fails.
+        Assert.StartsWith("E-MAIL FAILED", Ui.Get<string>(sender, "Error"));
     }
 }

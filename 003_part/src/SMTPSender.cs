@@ -523,7 +523,7 @@ public class SMTPSender
                         smtpClient.UseDefaultCredentials = true; 
                     }
 
-                    int BodyLength = Body.Length;
+                    int BodyLength = Body == null ? 0 : Body.Length;
 
                     // A trailing "_number" is removed from stored names. Example:
                     // "invoice.pdf_12345" is sent as "invoice.pdf". For "my_file.pdf" the tail
@@ -582,6 +582,11 @@ public class SMTPSender
             {
                 Error = ex.Message;
                 Error = Error + System.Environment.NewLine + ex.StackTrace;
+            }
+            finally
+            {
+                if (smtpClient != null)
+                    smtpClient.Dispose();
             }
         }
         /// <summary>
