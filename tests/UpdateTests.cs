@@ -77,7 +77,7 @@ public class UpdateTests
         File.Delete(log);
         Assert.Empty(Ui.Run(() => Assert.True((bool)Ui.Call(Checked("Acme", "EzParts5_Acme_2", Ui.TempDir(), "Beta", "EzParts5_Beta_1", Ui.TempDir()), "UpdateDatabase", "2"))));
         Func<string, string> hex = name => "0x" + BitConverter.ToString(File.ReadAllBytes(Path.Combine(bin, name))).Replace("-", "");
-        Func<string, object[], string> batches = (script, args) => string.Concat(string.Format(File.ReadAllText(Path.Combine(bin, "../../../../001_EzParts5Updater/src/Resources", script + ".sql")), args)
+        Func<string, object[], string> batches = (script, args) => string.Concat(string.Format(File.ReadAllText(Path.Combine(bin, "../../../../EzParts5Updater/src/Resources", script + ".sql")), args)
             .Split(new[] { "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries).Select(b => b + "\r\nGO\r\n"));
         Assert.Equal(batches("RestoreDatabase", new object[] { hex("PointerAssistant.dll"), hex("SMTPSender.dll"), "EzParts5_Beta_2", backup, "EzParts5_Beta_1", "ezparts", "ezparts-sample" })
             + batches("CopySettings", new object[] { "EzParts5_Beta_1", "EzParts5_Beta_2" }) + batches("DropDatabase", new object[] { "EzParts5_Beta_1" }), File.ReadAllText(log));
