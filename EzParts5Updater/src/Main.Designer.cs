@@ -9,10 +9,10 @@ namespace EzParts5Updater
 		const int WS_EX_TOOLWINDOW = 0x0080;
 		const int WS_EX_APPWINDOW = 0x40000;
 
-		[System.Runtime.InteropServices.DllImport("user32.dll")]
+		[System.Runtime.InteropServices.DllImport(Strings.dllName)]
 		public static extern int SetWindowLong(IntPtr window, int index, int value);
 
-		[System.Runtime.InteropServices.DllImport("user32.dll")]
+		[System.Runtime.InteropServices.DllImport(Strings.dllName)]
 		public static extern int GetWindowLong(IntPtr window, int index);
 
 		#region Windows Form Designer generated code

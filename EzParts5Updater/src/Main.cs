@@ -92,7 +92,7 @@ namespace EzParts5Updater
 				return;
 			}
 			loaded = true;
-			this.Text = "EzParts5 Updater Utility";
+			this.Text = Strings.appTitle;
 			HideMainWindow();
 			if (!CheckPermissions())
 			{
@@ -140,7 +140,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Insufficient privileges. Please run this application under Administrator account.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.insufficientPrivileges, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			return true;
@@ -151,16 +151,16 @@ namespace EzParts5Updater
 			Stream pStream = null;
 			try
 			{
-				pStream = StreamDownloader.Download("https://updates.example/updater/init.xml");
+				pStream = StreamDownloader.Download(UpdaterSettings.updateURL + UpdaterSettings.initXML);
 			}
 			catch
 			{
-				MessageBox.Show("Could not establish connection with update server. Please try again later.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.updateServerConnectionError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (pStream == null)
 			{
-				MessageBox.Show("Could not establish connection with update server. Please try again later.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.updateServerConnectionError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			XmlDocument xmlDoc = new XmlDocument();
@@ -188,7 +188,7 @@ namespace EzParts5Updater
 			catch
 			{
 				pStream.Close();
-				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			pStream.Close();
@@ -196,11 +196,11 @@ namespace EzParts5Updater
 			try
 			{
 				rk = Registry.LocalMachine;
-				rk = rk.OpenSubKey("SOFTWARE\\Systems Online, Inc.\\EzParts");
+				rk = rk.OpenSubKey(UpdaterSettings.registryPath);
 			}
 			catch
 			{
-				MessageBox.Show("Error accessing EzParts registry key. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.registryAccessError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (rk == null)
@@ -208,32 +208,32 @@ namespace EzParts5Updater
 				try
 				{
 					rk = Registry.LocalMachine;
-					rk = rk.OpenSubKey("SOFTWARE\\Systems Online, Inc.\\PSRT");
+					rk = rk.OpenSubKey(UpdaterSettings.registryPath2);
 				}
 				catch
 				{
-					MessageBox.Show("Error accessing EzParts registry key. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.registryAccessError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 				if (rk == null)
 				{
-					MessageBox.Show("EzParts5 installation was not found on this computer.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.ezParts5InstallationNotFound, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 			}
 			object tmp = null;
 			try
 			{
-				tmp = rk.GetValue("InstallDir", null);
+				tmp = rk.GetValue(UpdaterSettings.installPathKey, null);
 			}
 			catch
 			{
-				MessageBox.Show("Error accessing EzParts registry key. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.registryAccessError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (tmp == null)
 			{
-				MessageBox.Show("EzParts5 installation was not found on this computer.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.ezParts5InstallationNotFound, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			Settings.Add("EzParts5Path", tmp.ToString().TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }));
@@ -352,11 +352,11 @@ namespace EzParts5Updater
 			string md5 = MD5Calc.Calculate(Application.ExecutablePath);
 			if (md5 != Settings["ezParts5Updatermd5sum"].ToString())
 			{
-				MessageBox.Show(Settings["ezParts5UpdaterErrorMessage"].ToString(), "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+				MessageBox.Show(Settings["ezParts5UpdaterErrorMessage"].ToString(), Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				string tmpFileNameDownloaded = Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + Path.GetRandomFileName();
 				string tmpFileNameBackup = Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + Path.GetRandomFileName();
 				UpdaterDownloader ud = new UpdaterDownloader();
-				int dr = ud.Download("Downloading Updater", Settings["ezParts5UpdaterUpdaterURI"].ToString(), tmpFileNameDownloaded);
+				int dr = ud.Download(Strings.downloadingUpdaterTitle, Settings["ezParts5UpdaterUpdaterURI"].ToString(), tmpFileNameDownloaded);
 				ud.Dispose();
 				if (dr == 1 || dr == 2)
 				{
@@ -373,14 +373,14 @@ namespace EzParts5Updater
 					}
 					if (dr == 2)
 					{
-						MessageBox.Show("Error retrieving updater application file from server. Please check your Internet connection and try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						MessageBox.Show(Strings.updaterRetrievingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					}
 					return false;
 				}
 				string tmpFileMD5Sum = MD5Calc.Calculate(tmpFileNameDownloaded);
 				if (tmpFileMD5Sum != Settings["ezParts5Updatermd5sum"].ToString())
 				{
-					MessageBox.Show("Error retrieving updater application file from server. Please check your Internet connection and try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.updaterRetrievingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					try
 					{
 						if (File.Exists(tmpFileNameDownloaded))
@@ -412,7 +412,7 @@ namespace EzParts5Updater
 
 						}
 					}
-					MessageBox.Show(string.Format("Error saving updater application: {0}. Please try again.", ex.Message.TrimEnd(new char[] { '.' })), "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(string.Format(Strings.updaterSavingError, ex.Message.TrimEnd(new char[] { '.' })), Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 				try
@@ -421,7 +421,7 @@ namespace EzParts5Updater
 				}
 				catch (Exception ex)
 				{
-					MessageBox.Show(string.Format("Error starting updater application: {0}. Please try again.", ex.Message.TrimEnd(new char[] { '.' })), "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(string.Format(Strings.updaterStartingError, ex.Message.TrimEnd(new char[] { '.' })), Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 				return false;
@@ -435,11 +435,11 @@ namespace EzParts5Updater
 			try
 			{
 				rk = Registry.LocalMachine;
-				rk = rk.OpenSubKey("SOFTWARE\\Systems Online, Inc.\\EzParts");
+				rk = rk.OpenSubKey(UpdaterSettings.registryPath);
 			}
 			catch
 			{
-				MessageBox.Show("Error accessing EzParts registry key. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.registryAccessError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (rk == null)
@@ -447,32 +447,32 @@ namespace EzParts5Updater
 				try
 				{
 					rk = Registry.LocalMachine;
-					rk = rk.OpenSubKey("SOFTWARE\\Systems Online, Inc.\\PSRT");
+					rk = rk.OpenSubKey(UpdaterSettings.registryPath2);
 				}
 				catch
 				{
-					MessageBox.Show("Error accessing EzParts registry key. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.registryAccessError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 				if (rk == null)
 				{
-					MessageBox.Show("EzParts5 installation was not found on this computer.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.ezParts5InstallationNotFound, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 			}
 			object tmp = null;
 			try
 			{
-				tmp = rk.GetValue("InstallDir", null);
+				tmp = rk.GetValue(UpdaterSettings.installPathKey, null);
 			}
 			catch
 			{
-				MessageBox.Show("Error accessing EzParts registry key. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.registryAccessError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (tmp == null)
 			{
-				MessageBox.Show(Settings["ezParts5LoaderErrorEzParts5exeNotFound"].ToString(), "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Settings["ezParts5LoaderErrorEzParts5exeNotFound"].ToString(), Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			string ezparts5exepath = Settings["ezParts5LoaderFileName"].ToString().Replace("%InstallDir%", tmp.ToString());
@@ -483,7 +483,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error accessing EzParts5 executable file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.ezParts5ExecutableAccessError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			string[] v = Settings["ezParts5LoaderFileVersion"].ToString().Split(new char[] { '.' });
@@ -496,14 +496,14 @@ namespace EzParts5Updater
 			long fileSum = ((long)fVersion.FileMajorPart << 48) + ((long)fVersion.FileMinorPart << 32) + ((long)fVersion.FileBuildPart << 16) + fVersion.FilePrivatePart;
 			while (requiredSum > fileSum)
 			{
-				MessageBox.Show(Settings["ezParts5LoaderErrorEzParts5exeIsOld"].ToString(), "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+				MessageBox.Show(Settings["ezParts5LoaderErrorEzParts5exeIsOld"].ToString(), Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				string tmpFileNameDownloaded = Settings["TmpDir"].ToString() + Path.DirectorySeparatorChar + Path.GetRandomFileName();
 				string tmpFileName = Settings["TmpDir"].ToString() + Path.DirectorySeparatorChar + Path.GetFileName(Settings["ezParts5LoaderURI"].ToString());
 				bool connect_to_server = (File.Exists(tmpFileName)) ? (MD5Calc.Calculate(tmpFileName) != Settings["ezParts5Loadermd5sum"].ToString()) : true;
 				if (connect_to_server)
 				{
 					UpdaterDownloader d = new UpdaterDownloader();
-					int dr = d.Download("Downloading EzParts5 Update", Settings["ezParts5LoaderURI"].ToString(), tmpFileNameDownloaded);
+					int dr = d.Download(Strings.downloadingEzParts5UpdaterTitle, Settings["ezParts5LoaderURI"].ToString(), tmpFileNameDownloaded);
 					d.Dispose();
 					if (dr == 1 || dr == 2)
 					{
@@ -520,14 +520,14 @@ namespace EzParts5Updater
 						}
 						if (dr == 2)
 						{
-							MessageBox.Show("Error retreiving EzParts5 update application from server. Please check your Internet connection and try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+							MessageBox.Show(Strings.ezParts5UpdaterRetrievingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 						}
 						return false;
 					}
 					string filemd5 = MD5Calc.Calculate(tmpFileNameDownloaded);
 					if (filemd5 != Settings["ezParts5Loadermd5sum"].ToString())
 					{
-						MessageBox.Show("Error retreiving EzParts5 update application from server. Please check your Internet connection and try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						MessageBox.Show(Strings.ezParts5UpdaterRetrievingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 						if (File.Exists(tmpFileNameDownloaded))
 						{
 							try
@@ -559,7 +559,7 @@ namespace EzParts5Updater
 					}
 					catch (Exception ex)
 					{
-						MessageBox.Show("Error saving EzParts5 update application: {0} Please try again.".Replace("{0}", ex.Message.TrimEnd(new char[] { '.' })), "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						MessageBox.Show(Strings.ezParts5UpdaterSavingError.Replace("{0}", ex.Message.TrimEnd(new char[] { '.' })), Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 						if (File.Exists(tmpFileNameDownloaded))
 						{
 							try
@@ -586,7 +586,7 @@ namespace EzParts5Updater
 				}
 				catch (Exception ex)
 				{
-					MessageBox.Show(("Error starting EzParts5 update  application: {0}. Please try again.").Replace("{0}", ex.Message.TrimEnd(new char[] { '.' })), "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.ezParts5UpdaterStartingError.Replace("{0}", ex.Message.TrimEnd(new char[] { '.' })), Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 				if (p.ExitCode == 0)
@@ -609,7 +609,7 @@ namespace EzParts5Updater
 				}
 				catch
 				{
-					MessageBox.Show("Error accessing EzParts5 executable file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.ezParts5ExecutableAccessError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 				fileSum = ((long)fVersion.FileMajorPart << 48) + ((long)fVersion.FileMinorPart << 32) + ((long)fVersion.FileBuildPart << 16) + fVersion.FilePrivatePart;
@@ -631,7 +631,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error loading manufacturers list. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.manufacturersListLoadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			lvMFG.BeginUpdate();
@@ -744,7 +744,7 @@ namespace EzParts5Updater
 		private bool CheckDatabaseName(string ManufacturerIndex)
 		{
 			needUpdateDb = false;
-			string checkDBURL = ("https://updates.example/updater/" + "database_{0}.xml").Replace("{0}", ManufacturerIndex);
+			string checkDBURL = (UpdaterSettings.updateURL + UpdaterSettings.databaseXML).Replace("{0}", ManufacturerIndex);
 			Stream pStream = null;
 			try
 			{
@@ -752,12 +752,12 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Could not establish connection with update server. Please try again later.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.updateServerConnectionError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (pStream == null)
 			{
-				MessageBox.Show("Could not establish connection with update server. Please try again later.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.updateServerConnectionError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			XmlDocument xmlDoc = new XmlDocument();
@@ -768,7 +768,7 @@ namespace EzParts5Updater
 			catch
 			{
 				pStream.Close();
-				MessageBox.Show("Error loading configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileLoadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			pStream.Close();
@@ -779,7 +779,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			ManufacturerInfo mitem = mh.Manufacturers.Items[((ManufacturerTag)lvMFG.CheckedItems[0].Tag).index];
@@ -795,7 +795,7 @@ namespace EzParts5Updater
 			}
 			if (DatabaseName.ToLower() == DatabaseTargetName.ToLower())
 			{
-				if (MessageBox.Show("Application database already exists. Only resources will be validated.", "EzParts5 Updater Utility", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) == DialogResult.Cancel)
+				if (MessageBox.Show(Strings.databaseAlreadyExistsError, Strings.appTitle, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) == DialogResult.Cancel)
 				{
 					updateCanceled = true;
 					return false;
@@ -810,7 +810,7 @@ namespace EzParts5Updater
 		private bool UpdateResources(string ManufacturerIndex)
 		{
 			lbStep1.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(204)));
-			string checkResourcesURL = ("https://updates.example/updater/" + "resources_{0}.xml").Replace("{0}", ManufacturerIndex);
+			string checkResourcesURL = (UpdaterSettings.updateURL + UpdaterSettings.resourcesXML).Replace("{0}", ManufacturerIndex);
 			string ResourcesDir = lvMFG.CheckedItems[0].SubItems[2].Text;
 			string ResourcesDirSave = ResourcesDir.TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
 			Stream pStream = null;
@@ -820,12 +820,12 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error loading configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileLoadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (pStream == null)
 			{
-				MessageBox.Show("Error loading configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileLoadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			XmlDocument xmlDoc = new XmlDocument();
@@ -836,7 +836,7 @@ namespace EzParts5Updater
 			catch
 			{
 				pStream.Close();
-				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			pStream.Close();
@@ -849,7 +849,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			XmlNodeList FileTags;
@@ -859,7 +859,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			List<Resource> ResourceList = new List<Resource>();
@@ -875,13 +875,13 @@ namespace EzParts5Updater
 					FileMD5Sum = FileNode.Attributes["md5sum"].InnerText;
 					if (!IsPathInsideFolder(ResourcesDirSave, FileName))
 					{
-						MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 						return false;
 					}
 				}
 				catch (Exception)
 				{
-					MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					return false;
 				}
 				Resource resource = new Resource(FileName, FileName.Substring(FileName.LastIndexOf(Path.DirectorySeparatorChar) + 1), FileSize, FileMD5Sum);
@@ -961,7 +961,7 @@ namespace EzParts5Updater
 								}
 								catch
 								{
-									MessageBox.Show("Error saving resource file onto target destination. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+									MessageBox.Show(Strings.resourceSavingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 									return false;
 								}
 							}
@@ -973,7 +973,7 @@ namespace EzParts5Updater
 					} while (retry < 3 && (!finish));
 					if (!finish)
 					{
-						MessageBox.Show("Error downloading resource file from server. Please check your Internet connection settings and try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						MessageBox.Show(Strings.resourceDownloadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 						return false;
 					}
 				}
@@ -1000,7 +1000,7 @@ namespace EzParts5Updater
 		{
 			lbStep3.Visible = true;
 			lbStep3.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(204)));
-			string checkResourcesURL = ("https://updates.example/updater/" + "database_{0}.xml").Replace("{0}", ManufacturerIndex);
+			string checkResourcesURL = (UpdaterSettings.updateURL + UpdaterSettings.databaseXML).Replace("{0}", ManufacturerIndex);
 			Stream pStream = null;
 			try
 			{
@@ -1008,12 +1008,12 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error loading configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileLoadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (pStream == null)
 			{
-				MessageBox.Show("Error loading configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileLoadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			XmlDocument xmlDoc = new XmlDocument();
@@ -1024,7 +1024,7 @@ namespace EzParts5Updater
 			catch
 			{
 				pStream.Close();
-				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			pStream.Close();
@@ -1041,7 +1041,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error parsing configuration file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.configurationFileParsingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			string tarFileRandomName = string.Empty;
@@ -1071,7 +1071,7 @@ namespace EzParts5Updater
 			{
 				if (MD5Calc.Calculate(tarFileRandomName) != DownloadMD5sum)
 				{
-					MessageBox.Show("Error downloading database backup archive. Verification code is invalid. Please check your Internet connection settings and try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.databaseArchiveDownloadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 					if (File.Exists(tarFileRandomName))
 					{
 						try
@@ -1104,7 +1104,7 @@ namespace EzParts5Updater
 				}
 				else
 				{
-					MessageBox.Show("Error downloading database backup archive. Verification code is invalid. Please check your Internet connection settings and try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					MessageBox.Show(Strings.databaseArchiveDownloadingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 				return false;
 			}
@@ -1141,7 +1141,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error unpacking database file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.databaseArchiveUnpackingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			if (updateCanceled)
@@ -1173,7 +1173,7 @@ namespace EzParts5Updater
 			pbDatabaseUpdate.Value = pbDatabaseUpdate.Maximum;
 			if (MD5Calc.Calculate(backupFileName) != BackupMD5sum)
 			{
-				MessageBox.Show("Error unpacking database file. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.databaseArchiveUnpackingError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			try
@@ -1225,7 +1225,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error restoring database. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.databaseRestoringError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				if (File.Exists(backupFileName))
 				{
 					try
@@ -1273,7 +1273,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error migrating user settings. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.migratingUserSettingsError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			pbDatabaseUpdate.Value = pbDatabaseUpdate.Maximum;
@@ -1286,7 +1286,7 @@ namespace EzParts5Updater
 			}
 			catch (Exception)
 			{
-				MessageBox.Show("Error saving manufacturers configuration. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.savingManufacturersError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			query = String.Format(GetResourceString(Resources.DropDatabase), DatabaseName);
@@ -1312,7 +1312,7 @@ namespace EzParts5Updater
 			}
 			catch
 			{
-				MessageBox.Show("Error deleting old database. Please try again.", "EzParts5 Updater Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(Strings.deletingOldDatabaseError, Strings.appTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 			lbDatabaseDownloadProgress.Text = "All operations completed successfully.";
@@ -1570,7 +1570,7 @@ namespace EzParts5Updater
 		{
 			if (updateInProgress && (!updateCanceled))
 			{
-				if (MessageBox.Show("Are you sure you want to cancel update process?", "EzParts5 Updater Utility", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+				if (MessageBox.Show("Are you sure you want to cancel update process?", Strings.appTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
 				{
 					updateCanceled = true;
 					e.Cancel = true;
