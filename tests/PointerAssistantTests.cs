@@ -3,7 +3,7 @@ using System.Data.SqlTypes;
 using System.Reflection;
 using Xunit;
 
-/// <summary>Jobs 8 and 9: the two SQL Server CLR assemblies called as their host would.</summary>
+/// <summary>The two SQL Server CLR assemblies called as their host would.</summary>
 public class PointerAssistantTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using EzParts5Updater;
 using Microsoft.Win32;
 using Xunit;
 
-/// <summary>Jobs 1 and 2: the start-up cleanup and Main_Load's checks.</summary>
+/// <summary>The start-up cleanup and Main_Load's checks.</summary>
 public class StartTests
 {
     static readonly string Served = Ui.Www + "EzParts5Updater.exe";
@@ -133,7 +133,7 @@ public class StartTests
                 // "A new version of the updater is available..."
                 Assert.True(Ui.WaitFor(() => Ui.Click("OK"), 60));
                 Assert.True(Ui.WaitFor(() => Ui.Md5(exe) == Ui.Md5(Served), 60));
-                // The restarted copy is handed the old one and removes it (job 1).
+                // The restarted copy is handed the old one and removes it.
                 Assert.True(Ui.WaitFor(() => Ui.Running(exe).Count > 0 && Directory.GetFiles(dir).Length == files, 60));
                 Ui.Stopped(p, output, exe);
             }

@@ -7,7 +7,7 @@ using EzParts5Updater;
 using Norririx.EzParts.Security;
 using Xunit;
 
-/// <summary>Jobs 5 and 6: the resources and database updates, and the resources they install.</summary>
+/// <summary>The resources and database updates, and the resources they install.</summary>
 public class UpdateTests
 {
     const string Res = Ui.Www + "res/1/";

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using EzParts5Updater;
 using Xunit;
 
-/// <summary>Jobs 3, 4 and 7: the wizard, the manufacturers list and cancelling.</summary>
+/// <summary>The wizard, the manufacturers list and cancelling.</summary>
 public class WizardTests
 {
     const string ResourcesOnly = "Application database already exists. Only resources will be validated.";

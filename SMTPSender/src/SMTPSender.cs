@@ -47,7 +47,6 @@ public class SMTPSender
             Int64 BodyPTR = 0;
             string Subject=null, _To=null;
             string From=null;
-            string Body=null;
             Int64 OwnerID=0;
             // The context connection runs inside the calling session, so these reads see the
             // caller's data.
@@ -405,7 +404,6 @@ public class SMTPSender
         retCount = dataRecord.GetBytes(i, startIndex, buffer, 0, bufferSize);
         if (retCount == 0)
             return null;
-        int ic = 0;
         // A full chunk means more may follow. Example: 25000 bytes give two full chunks of 10240
         // bytes, then a final read of 4520 bytes written at the end. For exactly 10240 bytes, the
         // next read returns 0 and nothing more is written.
@@ -413,7 +411,6 @@ public class SMTPSender
         {
             w.Write(buffer);
             w.Flush();
-            ic++;
             startIndex += bufferSize;
             retCount = dataRecord.GetBytes(i, startIndex, buffer, 0, bufferSize);
         }
@@ -451,9 +448,8 @@ public class SMTPSender
         par.Value = value;
         if (par != null)
         {
-            IDbDataParameter prm = par;
-            prm.Scale = scale;
-            prm.Precision = precision;
+            par.Scale = scale;
+            par.Precision = precision;
         }
         if (dbType == DbType.DateTime)
         {
