@@ -1195,9 +1195,9 @@ namespace EzParts5Updater
 			lbDatabaseDownloadProgress.Text = "Restoring database as \"" + DatabaseTargetName + "\"";
 			pbDatabaseUpdate.Value = 0;
 			this.Update();
-			string src_ezparts = "0x" + BitConverter.ToString(GetResourceBytes(Resources.PointerAssistant)).Replace("-", "");
+			string src_pointer = "0x" + BitConverter.ToString(GetResourceBytes(Resources.PointerAssistant)).Replace("-", "");
 			string src_sender = "0x" + BitConverter.ToString(GetResourceBytes(Resources.SMTPSender)).Replace("-", "");
-			string query = String.Format(GetResourceString(Resources.RestoreDatabase), src_ezparts, src_sender, DatabaseTargetName, backupFileName, DatabaseName, sb.UserID, sb.Password);
+			string query = String.Format(GetResourceString(Resources.RestoreDatabase), src_pointer, src_sender, DatabaseTargetName, backupFileName, DatabaseName, sb.UserID, sb.Password);
 			try
 			{
 				DatabaseProvider dp = new DatabaseProvider();
