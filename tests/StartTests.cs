@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
@@ -150,21 +151,21 @@ public class StartTests
         string exe = Path.Combine(Ui.InstallDir, "EzParts5.exe"), init = File.ReadAllText(Ui.Www + "init.xml");
         string isOld = "EzParts5 is out of date. Its update will be downloaded and installed now.";
         bool current = true;
+        Action check = () => { Main main = new Main(); Ui.Call(main, "ReadSettings"); current = (bool)Ui.Call(main, "CheckEzPartsVersion"); };
         Ui.Mono(Ui.State + "ezparts5-old/EzParts5.exe", Ui.InstallDir, null).WaitForExit();
         using (Ui.Serve("init.xml", init.Replace(Ui.Md5(Ui.Www + "EzParts5Setup.exe"), new string('0', 32))))
         {
-            Assert.Equal(new[] { isOld, "Error retreiving EzParts5 update application from server. Please check your Internet connection and try again." },
-                Ui.Run(() => { Main main = new Main(); Ui.Call(main, "ReadSettings"); current = (bool)Ui.Call(main, "CheckEzPartsVersion"); }));
+            Assert.Equal(new[] { isOld, "Error retreiving EzParts5 update application from server. Please check your Internet connection and try again." }, Ui.Run(check));
         }
         Assert.False(current);
         Assert.Equal("5.0.0.0", FileVersionInfo.GetVersionInfo(exe).FileVersion);
-        Assert.Equal(new[] { isOld }, Ui.Run(() => { Main main = new Main(); Ui.Call(main, "ReadSettings"); current = (bool)Ui.Call(main, "CheckEzPartsVersion"); }));
+        Assert.Equal(new[] { isOld }, Ui.Run(check));
         Assert.True(current);
         Assert.Equal("5.1.0.0", FileVersionInfo.GetVersionInfo(exe).FileVersion);
         // 5.1.0.0 is newer than 5.0.11.0: no update, even one that would fail.
         using (Ui.Serve("init.xml", init.Replace("5.1.0.0", "5.0.11.0").Replace(Ui.Md5(Ui.Www + "EzParts5Setup.exe"), new string('0', 32))))
         {
-            Assert.Empty(Ui.Run(() => { Main main = new Main(); Ui.Call(main, "ReadSettings"); current = (bool)Ui.Call(main, "CheckEzPartsVersion"); }));
+            Assert.Empty(Ui.Run(check));
         }
         Assert.True(current);
     }
